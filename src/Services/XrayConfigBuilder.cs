@@ -69,7 +69,7 @@ namespace DorveFen.Services
                     ["streamSettings"] = stream
                 })
             };
-            return config.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+            return config.ToJsonString(new() { WriteIndented = true });
         }
     }
 }
