@@ -87,7 +87,8 @@ namespace DorveFen
 
         private void UidText_Click(object sender, MouseButtonEventArgs e)
         {
-            if (string.IsNullOrEmpty(UidText.Text)) return;
+            // While the copied message shows, the clipboard already holds the UID.
+            if (string.IsNullOrEmpty(UidText.Text) || UidText.Text == "UID 已复制") return;
             // Strips the prefix that UpdateUidText adds, so the copied value is the raw UID.
             var uid = UidText.Text.Replace("UID: ", "").Trim();
             if (string.IsNullOrEmpty(uid)) return;
@@ -174,6 +175,8 @@ namespace DorveFen
             try
             {
                 var resp = await _apiClient.GetNodeAsync();
+                // A disconnect, or another connect that finished, came while the request was out.
+                if (_state != ConnState.Connecting) return;
                 if (resp.Code != 200 || resp.Data is null)
                 {
                     ApplyButtonState(ConnState.Disconnected);
@@ -222,7 +225,9 @@ namespace DorveFen
             }
             catch (Exception ex)
             {
-                ApplyButtonState(ConnState.Disconnected);
+                // Stops whatever had started, so the core, its exit handler and the proxy are not
+                // left behind.
+                await DisconnectAsync();
                 SetStatusChip("网络异常", "error");
                 ShowDebugErrorDialog("连接异常: " + ex.GetType().Name, ex.ToString());
             }
