@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -15,7 +14,6 @@ using Color = System.Windows.Media.Color;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 using NotifyIcon = System.Windows.Forms.NotifyIcon;
-using WinForms = System.Windows.Forms;
 
 namespace DorveFen
 {
