@@ -200,7 +200,7 @@ namespace DorveFen
                 // not pile up across reconnects.
                 _xrayManager.UnexpectedExit += OnXrayUnexpectedExit;
                 _xrayManager.Start(xrayConfig);
-                SystemProxyManager.Enable(10809);
+                SystemProxyManager.Enable(XrayConfigBuilder.HttpProxyPort);
 
                 // A fresh heartbeat per connection that checks expiry every 60 s. DisconnectAsync
                 // stops it and drops it.

@@ -9,7 +9,7 @@ namespace DorveFen.Services
         /// <summary>
         /// The local HTTP port that MainWindow points the system proxy at once the core runs.
         /// </summary>
-        private const int HttpProxyPort = 10809;
+        public const int HttpProxyPort = 10809;
 
         /// <summary>
         /// Turns the node's share link, vless://UUID@HOST:PORT?type=…&amp;security=…&amp;sni=…&amp;flow=…#name,
