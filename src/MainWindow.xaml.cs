@@ -406,8 +406,7 @@ namespace DorveFen
         private async void OpenRechargeDialog()
         {
             var dialog = new RechargeDialog { Owner = this };
-            var result = dialog.ShowDialog();
-            if (result != true || string.IsNullOrEmpty(dialog.EnteredCode)) return;
+            if (dialog.ShowDialog() != true || string.IsNullOrEmpty(dialog.EnteredCode)) return;
 
             try
             {
